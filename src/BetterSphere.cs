@@ -18,7 +18,7 @@ namespace SphereOpt
     [BepInIncompatibility("SphereOpt")]
     [BepInDependency("com.iris.spheremult", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("starfi5h.plugin.LossyCompression", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("QuavaVex.FastNFurious", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LauncherAnimations.FastNFuriousGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class SphereOpt : BaseUnityPlugin
     {
         private static readonly Dictionary<DysonSphere, InstDysonShellRenderer> Renderers = new Dictionary<DysonSphere, InstDysonShellRenderer>();
@@ -314,6 +314,14 @@ namespace SphereOpt
             InstDysonShellLayer layer = renderer?.getInstShellLayer(shell.layerId);
             layer?.UpdateColor(shell.id, shell.color);
         }
+    }
+
+    internal static class HarmonyExtensions
+    {
+        /// <summary>
+        /// Lib.Harmony has no UnpatchSelf: this removes every patch made under the instance's own id.
+        /// </summary>
+        internal static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }
 
     [HarmonyPatch]

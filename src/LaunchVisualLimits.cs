@@ -14,8 +14,11 @@ namespace SphereOpt;
 internal static class LaunchVisualLimits
 {
     [HarmonyTranspiler, HarmonyPatch(typeof(DysonSwarm), nameof(DysonSwarm.DrawModel))]
-    [HarmonyPatch(typeof(DysonSwarm), nameof(DysonSwarm.DrawPost))]
-    [HarmonyPatch(typeof(DysonSwarm), nameof(DysonSwarm.Dispatch_AppendNear))]
+    static IEnumerable<CodeInstruction> LimitDrawModel(IEnumerable<CodeInstruction> instructions) => LimitSwarm(instructions);
+    [HarmonyTranspiler, HarmonyPatch(typeof(DysonSwarm), nameof(DysonSwarm.DrawPost))]
+    static IEnumerable<CodeInstruction> LimitDrawPost(IEnumerable<CodeInstruction> instructions) => LimitSwarm(instructions);
+    [HarmonyTranspiler, HarmonyPatch(typeof(DysonSwarm), nameof(DysonSwarm.Dispatch_AppendNear))]
+    static IEnumerable<CodeInstruction> LimitAppendNear(IEnumerable<CodeInstruction> instructions) => LimitSwarm(instructions);
     static IEnumerable<CodeInstruction> LimitSwarm(IEnumerable<CodeInstruction> instructions)
     {
         var sailCursor = AccessTools.Field(typeof(DysonSwarm), "sailCursor");

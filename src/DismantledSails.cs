@@ -1,0 +1,12 @@
+using HarmonyLib;
+
+namespace SphereOpt;
+
+[HarmonyPatch]
+internal static class DismantledSails
+{
+    [HarmonyPatch]
+    internal static class Swarm
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using HarmonyLib;
+
+namespace SphereOpt;
+
+[HarmonyPatch]
+internal static class Patch_DysonShell
+{
+}
