@@ -11,12 +11,15 @@ public partial class DysonSwarm
     public int sailCursor = 1, bulletCursor = 1, nearCount;
     public float nearDistance = 2000f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int AddSolarSail(DysonSail sail)
     {
-        Pool.Grow(ref sailPool, sailCursor);
-        sail.id = sailCursor;
-        sailPool[sailCursor] = sail;
-        return sailCursor++;
+        int id = sailRecycleCursor > 0 ? sailRecycle[--sailRecycleCursor] : sailCursor++;
+        Pool.Grow(ref sailPool, id);
+        sail.id = id;
+        sail.expiry = GameMain.gameTick + sailLife;
+        sailPool[id] = sail;
+        return id;
     }
 
     public int AddBullet(SailBullet bullet)
@@ -28,8 +31,10 @@ public partial class DysonSwarm
     }
 
     // Bullets fly to their orbit point and become sails there.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick(long time)
     {
+        RemoveExpiredSails(time);
         for (int i = 1; i < bulletCursor; i++)
         {
             ref SailBullet bullet = ref bulletPool[i];
@@ -73,6 +78,7 @@ public struct DysonSail
 {
     public int id;
     public Vector3 pos;
+    public long expiry;
 }
 
 public struct SailBullet
