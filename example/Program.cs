@@ -11,4 +11,5 @@ World world = new World();
 World.Run(120);
 Console.WriteLine($"After {GameMain.gameTick} frames:");
 // Each part of the game shown, one line a part:
+Dismantling.Show();
 Example.Settings.Show(world);
