@@ -44,6 +44,7 @@ public static partial class GameMain
             for (int i = 0; i < d.factoryCount; i++) d.factories[i].planet.factoryModel.DrawInstancedBatches();
         }
         PlanetModelingManager.Update();
+        if (d != null) UniverseSimulator.Sync(d);
         Host.RunFrame();
     }
 }

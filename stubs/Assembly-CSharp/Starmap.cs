@@ -95,6 +95,7 @@ public static partial class PlanetModelingManager
     public static void Generate(PlanetData planet)
     {
         planet.data = new PlanetRawData();
+        GenerateSurface(planet);
         planet.meshes = new[] { Configs.builtin.sphereMesh };
         planet.terrainMaterial = planet.type == EPlanetType.Gas ? null : new Material(Shader.Find("VF Shaders/Forward/Planet Terrain"));
         planet.loaded = true;
@@ -165,6 +166,7 @@ public partial class UIStarmap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _OnLateUpdate()
     {
+        if (screenCamera != null) PlaceCamera();
         foreach (UIStarmapPlanet ui in planetUIs)
             ui.projected = ui.active && screenCamera != null && screenCamera.WorldToScreenPoint(ui.transform.position).z > 0f;
     }
