@@ -12,4 +12,5 @@ World.Run(120);
 Console.WriteLine($"After {GameMain.gameTick} frames:");
 // Each part of the game shown, one line a part:
 Dismantling.Show();
+Starmap.Show(world);
 Example.Settings.Show(world);
