@@ -11,6 +11,7 @@ World world = new World();
 World.Run(120);
 Console.WriteLine($"After {GameMain.gameTick} frames:");
 // Each part of the game shown, one line a part:
+PowerAndLaunch.Show(world);
 Dismantling.Show();
 Starmap.Show(world);
 Example.Settings.Show(world);
