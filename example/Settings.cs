@@ -27,6 +27,11 @@ internal static class Settings
         Console.WriteLine("  Page: " + string.Join(" | ", page.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => t != "")));
         string config = Path.Combine(BepInEx.Paths.ConfigPath, Chainloader.PluginInfos.Keys.First(k => k.EndsWith("BetterSphere")) + ".cfg");
         Console.WriteLine("  Config: " + string.Join(", ", File.ReadAllLines(config).Where(l => l.Contains(" = "))));
+        // Clicked back, so the next start begins from the same settings: the resolution wraps after six steps.
+        Control(page, "Hide solar sails in normal play", 1).GetComponent<Button>().onClick.Invoke();
+        Control(page, "Visible rockets per star", 3).GetComponent<Button>().onClick.Invoke();
+        for (int i = 0; i < 5; i++) Control(page, "Planet resolution limit", 1).GetComponent<Button>().onClick.Invoke();
+        node.onEndEdit.Invoke("1");
     }
 
     // The control on a row: the object that comes `offset` places after the row's label.
