@@ -11,3 +11,4 @@ World world = new World();
 World.Run(120);
 Console.WriteLine($"After {GameMain.gameTick} frames:");
 // Each part of the game shown, one line a part:
+Sphere.Show(world);

@@ -21,7 +21,7 @@ internal static class PluginHost
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "better-sphere-tests-" + Guid.NewGuid().ToString("N"));
         TextWriter console = Console.Out;
         Console.SetOut(Log);
-        try { Plugin = (SphereOpt)Chainloader.LoadPlugins(typeof(FastNFurious), typeof(SphereOpt)).Find(p => p.Instance is SphereOpt).Instance; }
+        try { Plugin = (SphereOpt)Chainloader.LoadPlugins(typeof(FastNFurious), typeof(LossyCompressionPlugin), typeof(SphereOpt)).Find(p => p.Instance is SphereOpt).Instance; }
         finally { Console.SetOut(console); }
     }
 

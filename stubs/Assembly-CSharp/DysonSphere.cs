@@ -178,7 +178,7 @@ public partial class DysonSphereLayer
         Pool.Grow(ref shellPool, shellCursor);
         DysonShell shell = shellPool[shellCursor] = new DysonShell { id = shellCursor, layerId = id, dysonSphere = dysonSphere };
         foreach (int nodeId in nodeIds) shell.nodes.Add(nodePool[nodeId]);
-        shell.GenerateGeometry();
+        shell.GenerateGeometry(); shell.GenerateModelObjects();
         dysonSphere.needRecalculatePower = true;
         return shellCursor++;
     }
@@ -215,7 +215,8 @@ public partial class DysonShell
     public Mesh mesh;
 
     // The game's own shell mesh: a fan over the shell's nodes in layer space.
-    public void GenerateGeometry()
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateModelObjects()
     {
         Vector3[] vertices = new Vector3[nodes.Count];
         List<int> triangles = new List<int>();
