@@ -12,6 +12,7 @@ World.Run(120);
 Console.WriteLine($"After {GameMain.gameTick} frames:");
 // Each part of the game shown, one line a part:
 PowerAndLaunch.Show(world);
+Sphere.Show(world);
 Dismantling.Show();
 Starmap.Show(world);
 Example.Settings.Show(world);
