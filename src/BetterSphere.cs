@@ -117,7 +117,10 @@ namespace SphereOpt
             // This setting is read only at startup. Returning here leaves the game renderer in
             // place.
             if (!Config.Bind("Sphere renderer", "UseInstancedRenderer", true, "Use Better Sphere's instanced shell, frame and node renderer. Restart to apply.").Value)
+            {
+                Logger.LogInfo("The instanced renderer is turned off in the config. Using the game renderer.");
                 return;
+            }
 
             Harmony harmony = new Harmony("QuavaVex.BetterSphere.Renderer");
             try
