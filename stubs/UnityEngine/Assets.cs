@@ -28,26 +28,10 @@ public sealed class ComputeShader : Object
     public int FindKernel(string name) => HasKernel(name) ? Array.IndexOf(kernels, name) : throw new ArgumentException("Kernel not found: " + name);
 }
 
-public class Material : Object
+// The property store that materials and property blocks share: values by property id.
+public abstract class PropertyValues : Object
 {
-    readonly Dictionary<int, object> values;
-    public Shader shader;
-    public int renderQueue = 2000;
-    public bool enableInstancing;
-    public Material(Shader shader) { this.shader = shader; values = new Dictionary<int, object>(); }
-    public Material(Material source)
-    {
-        shader = source.shader; name = source.name; renderQueue = source.renderQueue; enableInstancing = source.enableInstancing;
-        values = new Dictionary<int, object>(source.values);
-    }
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set { Vector4 st = ST("_MainTex"); SetVector("_MainTex_ST", new Vector4(value.x, value.y, st.z, st.w)); } }
-    public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set { Vector4 st = ST("_MainTex"); SetVector("_MainTex_ST", new Vector4(st.x, st.y, value.x, value.y)); } }
-    public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
-    public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
-    // Scale and offset are kept as the name_ST vector, as shaders see them.
-    Vector4 ST(string name) => HasProperty(name + "_ST") ? GetVector(name + "_ST") : new Vector4(1, 1, 0, 0);
+    internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
     // True once the property was set.
     public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
     T Get<T>(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) ? (T)v : default;
@@ -66,22 +50,30 @@ public class Material : Object
     public void SetBuffer(int nameID, ComputeBuffer value) => values[nameID] = value;
 }
 
-public sealed class MaterialPropertyBlock
+public class Material : PropertyValues
 {
-    readonly Dictionary<int, object> values = new Dictionary<int, object>();
+    public Shader shader;
+    public int renderQueue = 2000;
+    public bool enableInstancing;
+    public Material(Shader shader) => this.shader = shader;
+    public Material(Material source)
+    {
+        shader = source.shader; name = source.name; renderQueue = source.renderQueue; enableInstancing = source.enableInstancing;
+        foreach (KeyValuePair<int, object> e in source.values) values[e.Key] = e.Value;
+    }
+    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+    public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set { Vector4 st = ST("_MainTex"); SetVector("_MainTex_ST", new Vector4(value.x, value.y, st.z, st.w)); } }
+    public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set { Vector4 st = ST("_MainTex"); SetVector("_MainTex_ST", new Vector4(st.x, st.y, value.x, value.y)); } }
+    public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
+    public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
+    // Scale and offset are kept as the name_ST vector, as shaders see them.
+    Vector4 ST(string name) => HasProperty(name + "_ST") ? GetVector(name + "_ST") : new Vector4(1, 1, 0, 0);
+}
+
+public sealed class MaterialPropertyBlock : PropertyValues
+{
     public void Clear() => values.Clear();
-    T Get<T>(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) ? (T)v : default;
-    void Set(string name, object value) => values[Shader.PropertyToID(name)] = value;
-    public float GetFloat(string name) => Get<float>(name);
-    public Vector4 GetVector(string name) => Get<Vector4>(name);
-    public Color GetColor(string name) => Get<Color>(name);
-    public void SetFloat(string name, float value) => Set(name, value);
-    public void SetFloat(int nameID, float value) => values[nameID] = value;
-    public void SetVector(string name, Vector4 value) => Set(name, value);
-    public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-    public void SetColor(string name, Color value) => Set(name, value);
-    public void SetBuffer(string name, ComputeBuffer value) => Set(name, value);
-    public void SetBuffer(int nameID, ComputeBuffer value) => values[nameID] = value;
     // Draws and renderers keep the values as they were at the call, as on the GPU.
     internal MaterialPropertyBlock Copy()
     {

@@ -27,7 +27,6 @@ public class Object
     // Takes effect at the end of the frame (Host.RunFrame).
     public static void Destroy(Object obj) { if (Alive(obj)) pending.Add(obj); }
     public static void DestroyImmediate(Object obj) => Kill(obj);
-    public static void DontDestroyOnLoad(Object target) { }
 
     internal static void FlushDestroys()
     {
