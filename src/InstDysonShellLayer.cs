@@ -85,15 +85,20 @@ public class InstDysonShellLayer
     public void UpdateColor(int shellId, Color32 color)
     {
         foreach (Group group in groups)
+        {
+            bool changed = false;
             for (int c = 0; c < group.Cells.Count; c++)
                 if (group.Shells[c] == shellId)
                 {
                     HexData cell = group.Cells[c];
                     cell.color = color;
                     group.Cells[c] = cell;
-                    // Uploaded again at the next draw.
-                    group.Free();
+                    changed = true;
                 }
+            // Uploaded again at the next draw.
+            if (changed)
+                group.Free();
+        }
     }
 
     /// <summary>

@@ -71,10 +71,9 @@ public partial class UIStarmap
 
     T Element<T>(string name, Vector3 uPosition) where T : Component
     {
-        GameObject element = new GameObject(name);
-        element.transform.SetParent(transform, false);
+        T element = UniverseSimulator.Child<T>(transform, name);
         element.transform.localPosition = uPosition * MapScale;
-        return element.AddComponent<T>();
+        return element;
     }
 
     static Material Mat(string shader) => new Material(Shader.Find(shader));
@@ -117,7 +116,7 @@ public partial class UniverseSimulator
         planet.cloudSimulator.nephogram = NewSphere(planet.cloudSimulator.transform, "Nephogram", local.nephogramMaterial, local.realRadius * 2f, 9);
     }
 
-    static T Child<T>(Transform parent, string name) where T : Component
+    internal static T Child<T>(Transform parent, string name) where T : Component
     {
         GameObject child = new GameObject(name);
         child.transform.SetParent(parent, false);
