@@ -26,7 +26,8 @@ internal static class SurfaceDetailCapture
 
     [HarmonyTranspiler]
     private static IEnumerable<CodeInstruction> KeepDraws(IEnumerable<CodeInstruction> instructions) =>
-        instructions.MethodReplacer(AccessTools.Method(typeof(Graphics), nameof(Graphics.DrawMeshInstanced)),
+        instructions.MethodReplacer(AccessTools.Method(typeof(Graphics), nameof(Graphics.DrawMeshInstanced), new[] { typeof(Mesh), typeof(int),
+                typeof(Material), typeof(Matrix4x4[]), typeof(int), typeof(MaterialPropertyBlock), typeof(ShadowCastingMode), typeof(bool), typeof(int), typeof(Camera) }),
             AccessTools.Method(typeof(SurfaceDetailCapture), nameof(DrawAndKeep)));
 
     private static void DrawAndKeep(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count,

@@ -202,7 +202,7 @@ public partial class DysonNode
 
 public partial class DysonFrame
 {
-    public int id, layerId, spA, spB, spMax = 30;
+    public int id, layerId, spA, spB;
     public DysonNode nodeA, nodeB;
 }
 

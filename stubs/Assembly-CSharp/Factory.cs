@@ -54,14 +54,11 @@ public struct EntityData
 {
     public int id, ejectorId, siloId;
     public short protoId, modelIndex;
-    public Vector3 pos;
-    public Quaternion rot;
 }
 
 public struct AnimData
 {
     public float time, power;
-    public uint state;
 }
 
 public partial class FactorySystem

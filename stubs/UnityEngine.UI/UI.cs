@@ -42,7 +42,6 @@ public class InputField : Selectable
     public ContentType contentType;
     public int characterLimit;
     public SubmitEvent onEndEdit = new SubmitEvent();
-    public string text { get => value; set => SetTextWithoutNotify(value); }
     // Sets the text (cut to characterLimit when there is one) and shows it in textComponent, without events.
     public void SetTextWithoutNotify(string input)
     {

@@ -25,7 +25,6 @@ public sealed class ComputeShader : Object
 {
     internal string[] kernels;
     public bool HasKernel(string name) => kernels.Contains(name);
-    public int FindKernel(string name) => HasKernel(name) ? Array.IndexOf(kernels, name) : throw new ArgumentException("Kernel not found: " + name);
 }
 
 // The property store that materials and property blocks share: values by property id.
@@ -46,7 +45,6 @@ public abstract class PropertyValues : Object
     public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
     public void SetColor(string name, Color value) => Set(name, value);
     public void SetTexture(string name, Texture value) => Set(name, value);
-    public void SetBuffer(string name, ComputeBuffer value) => Set(name, value);
     public void SetBuffer(int nameID, ComputeBuffer value) => values[nameID] = value;
 }
 
@@ -113,10 +111,7 @@ public class Texture : Object
     public TextureWrapMode wrapMode;
 }
 
-public sealed class Texture2D : Texture
-{
-    public Texture2D(int width, int height) { this.width = width; this.height = height; }
-}
+public sealed class Texture2D : Texture { }
 
 public sealed class RenderTexture : Texture
 {

@@ -18,6 +18,4 @@ public sealed class CommandBuffer
         => Draws.Add(new DrawCall(mesh, material, 1, null, 0, properties));
     public void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, int shaderPass, Matrix4x4[] matrices, int count = -1, MaterialPropertyBlock properties = null)
         => Draws.Add(new DrawCall(mesh, material, count < 0 ? matrices.Length : count, null, 0, properties));
-    public void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, int shaderPass, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null)
-        => Draws.Add(new DrawCall(mesh, material, DrawCall.Instances(bufferWithArgs, argsOffset), null, 0, properties));
 }

@@ -12,7 +12,6 @@ public class UnityEvent : UnityEventBase
 {
     readonly List<UnityAction> calls = new List<UnityAction>();
     public void AddListener(UnityAction call) => calls.Add(call);
-    public void RemoveAllListeners() => calls.Clear();
     public void Invoke() { foreach (UnityAction call in calls.ToArray()) call(); }
 }
 
@@ -20,6 +19,5 @@ public abstract class UnityEvent<T0> : UnityEventBase
 {
     readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
     public void AddListener(UnityAction<T0> call) => calls.Add(call);
-    public void RemoveAllListeners() => calls.Clear();
     public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in calls.ToArray()) call(arg0); }
 }

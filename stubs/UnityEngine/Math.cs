@@ -83,9 +83,6 @@ public struct Quaternion
         Vector3 n = axis.normalized;
         return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
     }
-    // Z, then X, then Y, as in Unity.
-    public static Quaternion Euler(float x, float y, float z) =>
-        AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
     {
         Vector3 from = fromDirection.normalized, to = toDirection.normalized;
@@ -251,9 +248,6 @@ public static class Mathf
     public static float Abs(float f) => Math.Abs(f);
     public static float Max(float a, float b) => a > b ? a : b;
     public static float Max(params float[] values) => values.Length == 0 ? 0 : values.Max();
-    public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Atan(float f) => (float)Math.Atan(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);

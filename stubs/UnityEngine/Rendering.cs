@@ -92,9 +92,6 @@ public static class Graphics
     public static void DrawProcedural(Material material, Bounds bounds, MeshTopology topology, int vertexCount, int instanceCount = 1, Camera camera = null,
         MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0)
         => Draws.Add(new DrawCall(null, material, instanceCount, camera, layer, properties));
-    public static void DrawProceduralIndirect(Material material, Bounds bounds, MeshTopology topology, ComputeBuffer bufferWithArgs, int argsOffset = 0, Camera camera = null,
-        MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0)
-        => Draws.Add(new DrawCall(null, material, DrawCall.Instances(bufferWithArgs, argsOffset), camera, layer, properties));
 }
 
 // Keeps its data in memory and counts the elements uploaded.
@@ -112,7 +109,6 @@ public sealed class ComputeBuffer
     public void SetData(Array data) => Upload(data, 0, 0, data.Length);
     public void SetData<T>(List<T> data) where T : struct => Upload(data.ToArray(), 0, 0, data.Count);
     public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) => Upload(data, managedBufferStartIndex, computeBufferStartIndex, count);
-    public void GetData(Array data) { if (Data != null) Array.Copy(Data, data, Math.Min(Data.Length, data.Length)); }
     public void Release() => Released = true;
 
     // The buffer holds count * stride bytes, typed as the elements uploaded; more than fits throws, as in Unity.

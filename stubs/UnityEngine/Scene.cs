@@ -129,7 +129,6 @@ public sealed class GameObject : Object
     public bool activeSelf { get; private set; } = true;
     public bool activeInHierarchy => activeSelf && (transform.parentT == null || transform.parentT.gameObject.activeInHierarchy);
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] components)
     {
         this.name = name;
@@ -187,7 +186,6 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation = Quaternion.identity;
 
     public Transform parent { get => parentT; set => SetParent(value, true); }
-    public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
