@@ -171,7 +171,7 @@ public partial class FactoryModel
         if (animBuffer == null || animBuffer.count < anims.Length)
         {
             animBuffer?.Release();
-            animBuffer = new ComputeBuffer(anims.Length, 12);
+            animBuffer = new ComputeBuffer(anims.Length, 8);
         }
         animBuffer.SetData(anims, 0, 0, f.entityCursor);
         foreach (ModelProto model in LDB.models.dataArray)

@@ -37,15 +37,13 @@ public class InputField : Selectable
 {
     public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber }
     public class SubmitEvent : UnityEvent<string> { }
-    string value = "";
     public Text textComponent;
     public ContentType contentType;
     public int characterLimit;
     public SubmitEvent onEndEdit = new SubmitEvent();
-    // Sets the text (cut to characterLimit when there is one) and shows it in textComponent, without events.
+    // Shows the text in textComponent, cut to characterLimit when there is one, without events.
     public void SetTextWithoutNotify(string input)
     {
-        value = characterLimit > 0 && input.Length > characterLimit ? input.Substring(0, characterLimit) : input;
-        if (textComponent != null) textComponent.text = value;
+        if (textComponent != null) textComponent.text = characterLimit > 0 && input.Length > characterLimit ? input.Substring(0, characterLimit) : input;
     }
 }
