@@ -150,11 +150,10 @@ public class InstDysonShellLayer
             {
                 (group.Buffer = new ComputeBuffer(count, HEXDATA_STRIDE)).SetData(group.Cells);
                 // Five uints for the full mesh, then five for the distant mesh.
-                (group.Arguments = new ComputeBuffer(2, 5 * sizeof(uint), ComputeBufferType.IndirectArguments)).SetData(new uint[]
-                {
-                    FullMesh.GetIndexCount(0), (uint)count, FullMesh.GetIndexStart(0), FullMesh.GetBaseVertex(0), 0,
-                    DistantMesh.GetIndexCount(0), (uint)count, DistantMesh.GetIndexStart(0), DistantMesh.GetBaseVertex(0), 0
-                });
+                var arguments = new uint[10];
+                ShellSections.FillArguments(arguments, 0, FullMesh, count);
+                ShellSections.FillArguments(arguments, 5, DistantMesh, count);
+                (group.Arguments = new ComputeBuffer(2, 5 * sizeof(uint), ComputeBufferType.IndirectArguments)).SetData(arguments);
             }
             properties.SetBuffer(HexBuffer, group.Buffer);
             Graphics.DrawMeshInstancedIndirect(simplified ? DistantMesh : FullMesh, 0, groupMaterial, bounds, group.Arguments,

@@ -76,7 +76,7 @@ namespace SphereOpt {
             foreach (var index in CandidatePlanes) if (Vector3.Dot(planes[index].normal, center - eye) < -radius) return false;
             return true;
         }
-        private static void FillArguments(uint[] data, int offset, Mesh mesh, int count) {
+        internal static void FillArguments(uint[] data, int offset, Mesh mesh, int count) {
             // The fifth uint, the start instance, stays 0.
             data[offset] = mesh.GetIndexCount(0); data[offset + 1] = (uint)count; data[offset + 2] = mesh.GetIndexStart(0); data[offset + 3] = mesh.GetBaseVertex(0);
         }
