@@ -570,7 +570,7 @@ internal sealed class StarmapVisuals
             if (target == null || target.width != size2)
             {
                 ReleaseTexture();
-                target = new RenderTexture(size2, size2, MinimumPlanetPixels, RenderTextureFormat.ARGB32)
+                target = new RenderTexture(size2, size2, 24, RenderTextureFormat.ARGB32)
                 { antiAliasing = 1, useMipMap = false };
                 target.filterMode = FilterMode.Bilinear;
                 target.wrapMode = TextureWrapMode.Clamp;
