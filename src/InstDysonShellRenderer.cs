@@ -55,5 +55,8 @@ public class InstDysonShellRenderer
     {
         foreach (InstDysonShellLayer layer in layers)
             layer?.Free();
+        Object.Destroy(material);
+        if (completedMaterial != null)
+            Object.Destroy(completedMaterial);
     }
 }

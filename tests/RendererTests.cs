@@ -159,12 +159,14 @@ namespace SphereOpt.Tests
             Assert.Null(renderer.getInstShellLayer(2));
             Shells(sphere, ERenderPlace.Dysonmap);
             sphere.layersIdBased[1].shellPool[1].SetColor(new Color32(255, 0, 0, 255));
-            Shells(sphere, ERenderPlace.Dysonmap);
+            Material copy = Shells(sphere, ERenderPlace.Dysonmap)[0].Material;
             InstDysonShellLayer.Group completed = renderer.getInstShellLayer(1).groups[2];
             Assert.All(completed.Buffer.Data.Cast<InstDysonShellLayer.HexData>(), cell => Assert.Equal(255, cell.color.r));
             sphere.Free();
             Assert.Null(SphereOpt.FindRenderer(sphere));
             Assert.Null(completed.Buffer);
+            Host.RunFrame();
+            Assert.True(copy == null);
         }
     }
 
