@@ -8,7 +8,6 @@ using System.Threading;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace SphereOpt;
 

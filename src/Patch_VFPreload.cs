@@ -1,8 +1,5 @@
 using HarmonyLib;
-using System;
 using UnityEngine;
-using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 
 namespace SphereOpt {
     [HarmonyPatch]
@@ -14,7 +11,7 @@ namespace SphereOpt {
         /// </summary>
         [HarmonyPatch(typeof(VFPreload), "SaveMaterial")]
         [HarmonyPrefix]
-        static bool VFPreload_SaveMaterial(Material mat)         {
+        static bool VFPreload_SaveMaterial(Material mat) {
             if (mat == null) return false;
             CustomShaderManager.ReplaceShaderIfAvailable(mat);
             return true;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
