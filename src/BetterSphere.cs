@@ -475,7 +475,7 @@ namespace SphereOpt
             // Both products are taken in long. For example, sp 30 at rate 50,000,000 gives
             // 1,500,000,000, and frame progress 40 at rate 60,000,000 gives 2,400,000,000. The
             // total of 3,900,000,000 would not fit in an int.
-            return node.sp * (long)nodeRate + frames * (long)frameRate;
+            return node.sp * (long)nodeRate + frames * frameRate;
         }
     }
 }

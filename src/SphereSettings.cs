@@ -29,7 +29,7 @@ namespace SphereOpt
             var selectTab = AccessTools.Method(typeof(UIOptionWindow), "OnTabButtonClick");
             // The clone of content-5 must bring a revert button and a Tweener, because both are
             // appended to the window's arrays.
-            if (source == null || ((Component)source.Find("revert-button"))?.GetComponent<UIButton>() == null || source.GetComponent<NGPT.Tweener>() == null || selectTab == null)
+            if (source == null || source.Find("revert-button")?.GetComponent<UIButton>() == null || source.GetComponent<NGPT.Tweener>() == null || selectTab == null)
                 return;
 
             RectTransform tabRect = UnityEngine.Object.Instantiate<RectTransform>(tabButton, tabButton.parent, false);
@@ -51,15 +51,15 @@ namespace SphereOpt
             content.name = "content-better-sphere";
             // The page stays hidden until its tab is selected.
             content.gameObject.SetActive(false);
-            UIButton revert = ((Component)content.Find("revert-button")).GetComponent<UIButton>();
+            UIButton revert = content.Find("revert-button").GetComponent<UIButton>();
             // SetActive(false) comes before Destroy so the cloned children vanish this frame,
             // since Destroy only takes effect later. The revert button is kept because it is
             // appended to revertButtons.
             foreach (Transform child in content)
             {
-                ((Component)child).gameObject.SetActive(false);
+                child.gameObject.SetActive(false);
                 if (child != revert.transform)
-                    UnityEngine.Object.Destroy(((Component)child).gameObject);
+                    UnityEngine.Object.Destroy(child.gameObject);
             }
 
             // Each row adds its updater to page.Refresh, so one call redraws every value on the

@@ -525,10 +525,10 @@ internal sealed class StarmapVisuals
                 rotation = Quaternion.identity;
             }
             properties.Clear();
-            properties.SetVector("_SunDir", (Vector4)sunDirection);
+            properties.SetVector("_SunDir", sunDirection);
             properties.SetVector("_Rotation", new Vector4(rotation.x, rotation.y, rotation.z, rotation.w));
             properties.SetFloat("_Distance", separation);
-            properties.SetVector("_PlanetPos", (Vector4)center);
+            properties.SetVector("_PlanetPos", center);
             commands.Clear();
             details.Clear();
             if (gas)
@@ -678,7 +678,7 @@ internal sealed class StarmapVisuals
             cloud.Clear();
             cloud.SetFloat("_Seed", planet.seed % 4096);
             cloud.SetFloat("_CloudTime", (float)(GameMain.gameTime / 900 % 288));
-            cloud.SetVector("_LocalSunDirection", (Vector4)(Quaternion.Inverse(rotation) * sun));
+            cloud.SetVector("_LocalSunDirection", Quaternion.Inverse(rotation) * sun);
             cloud.SetVector("_PlanetRPos", origin);
             cloud.SetVector("_PlanetRRot", new Vector4(rotation.x, rotation.y, rotation.z, rotation.w));
             cloud.SetFloat("_NephogramRadius", cloudRadius);
@@ -799,7 +799,7 @@ internal sealed class StarmapVisuals
             oceanMesh.sharedMesh = mesh;
             oceanMesh.transform.localScale = Vector3.one * ((planet.realRadius + planet.waterHeight) * 2f);
             oceanRenderer.sharedMaterial = planet.oceanMaterial;
-            oceanProperties.SetVector("_SunDir", (Vector4)sunDirection);
+            oceanProperties.SetVector("_SunDir", sunDirection);
             // The isolated terrain is centered at the origin.
             oceanProperties.SetVector("_PlanetPos", Vector3.zero);
             oceanProperties.SetColor("_Planet_WaterAmbientColor0", planet.ambientDesc.waterAmbientColor0);
