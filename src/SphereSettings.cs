@@ -86,12 +86,12 @@ namespace SphereOpt
 
             Group(content, page, font, "Starmap rendering", 0, out RectTransform map, -315);
             Toggle(page, map, font, "Real planets", () => SphereOpt.MapRealPlanets.Value, v => SphereOpt.MapRealPlanets.Value = v, 0);
-            Text l5 = Label(map, "Planet resolution limit", font, 16, -68, -37, 344, 30); l5.alignment = TextAnchor.MiddleLeft;
-            Text resolution; Button r = Control(map, page, "", font, out resolution); Place((RectTransform)r.transform, 172, -37, 130, 30);
+            Text resolutionLabel = Label(map, "Planet resolution limit", font, 16, -68, -37, 344, 30); resolutionLabel.alignment = TextAnchor.MiddleLeft;
+            Text resolution; Button resolutionButton = Control(map, page, "", font, out resolution); Place((RectTransform)resolutionButton.transform, 172, -37, 130, 30);
             page.Refresh += () => resolution.text = SphereOpt.MapPlanetResolution.Value.ToString();
             // If the stored value is not in MapResolutions, IndexOf returns -1 and the cycle
             // restarts at the first step. From the last step it wraps to index 0.
-            r.onClick.AddListener(() => { int[] steps = SphereOpt.MapResolutions; int i = Array.IndexOf(steps, SphereOpt.MapPlanetResolution.Value); SphereOpt.MapPlanetResolution.Value = steps[(i + 1) % steps.Length]; page.Refresh(); });
+            resolutionButton.onClick.AddListener(() => { int[] steps = SphereOpt.MapResolutions; int i = Array.IndexOf(steps, SphereOpt.MapPlanetResolution.Value); SphereOpt.MapPlanetResolution.Value = steps[(i + 1) % steps.Length]; page.Refresh(); });
             Toggle(page, map, font, "Real stars", () => SphereOpt.MapRealStars.Value, v => SphereOpt.MapRealStars.Value = v, -74);
             Toggle(page, map, font, "Starfield", () => SphereOpt.MapStarfield.Value, v => SphereOpt.MapStarfield.Value = v, -111);
             Toggle(page, map, font, "Planet atmosphere", () => SphereOpt.MapPlanetAtmosphere.Value, v => SphereOpt.MapPlanetAtmosphere.Value = v, -148);
@@ -131,9 +131,9 @@ namespace SphereOpt
             g.anchorMax = g.anchorMin = new Vector2(column, 1); g.pivot = new Vector2(0, 1);
             g.anchoredPosition = new Vector2(34, y);
             g.sizeDelta = new Vector2(500, 42);
-            Text title_text; Button button = Control(g, page, title, font, out title_text);
+            Text titleText; Button button = Control(g, page, title, font, out titleText);
             Place((RectTransform)button.transform, 0, 0, 500, 34);
-            title_text.alignment = TextAnchor.MiddleLeft; title_text.rectTransform.offsetMin = new Vector2(10, 0);
+            titleText.alignment = TextAnchor.MiddleLeft; titleText.rectTransform.offsetMin = new Vector2(10, 0);
             button.GetComponent<Image>().color = new Color(.32f, .53f, .6f, .24f);
             // The header reuses Control for its styling but is disabled and ignores raycasts, so
             // it cannot be clicked.
@@ -159,7 +159,7 @@ namespace SphereOpt
             Text l = Label(rows, name, font, 16, -68, y, 344, 30); l.alignment = TextAnchor.MiddleLeft;
             Text value = Label(rows, "", font, 16, 172, y, 92, 30);
             page.Refresh += () => value.text = entry.Value == 0 ? "Unlimited" : entry.Value.ToString("N0");
-            Button down = Control(rows, page, "−", font, out Text dt), up = Control(rows, page, "+", font, out Text ut);
+            Button down = Control(rows, page, "−", font, out _), up = Control(rows, page, "+", font, out _);
             Place((RectTransform)down.transform, 106, y, 32, 30); Place((RectTransform)up.transform, 238, y, 32, 30);
             // The value is clamped at 0, which means unlimited. For example, 30 with step 64
             // becomes 0.

@@ -158,18 +158,18 @@ internal sealed class StarmapVisuals
                 cached.SetVisible(visible, mapCamera);
             if (!visible) continue;
             if (!refreshCapture) continue;
-            PlanetData cachedPlanet = picture.planet;
+            PlanetData planet = picture.planet;
             // Gas giants need no terrain. Other planets need loaded data and a terrain material
             // first.
-            if (cachedPlanet.type != EPlanetType.Gas && (!cachedPlanet.loaded || cachedPlanet.terrainMaterial == null))
+            if (planet.type != EPlanetType.Gas && (!planet.loaded || planet.terrainMaterial == null))
             {
                 // Loads start only when nothing else is loading and the game isn't already loading
                 // or wanting this planet. The player must exist and not be warping.
-                if (!loaded || cachedPlanet.loaded || cachedPlanet.loading || cachedPlanet.wanted
-                    || requested.Contains(cachedPlanet) || GameMain.mainPlayer == null || GameMain.mainPlayer.warping)
+                if (!loaded || planet.loaded || planet.loading || planet.wanted
+                    || requested.Contains(planet) || GameMain.mainPlayer == null || GameMain.mainPlayer.warping)
                     continue;
-                requested.Add(cachedPlanet);
-                cachedPlanet.Load();
+                requested.Add(planet);
+                planet.Load();
                 // Marks a load as pending so that no other planet is requested in this same pass.
                 loaded = false;
                 continue;
@@ -180,13 +180,13 @@ internal sealed class StarmapVisuals
             break;
         }
         if (selected == null) return;
-        if (!planets.TryGetValue(selected, out PlanetPicture picture2))
+        if (!planets.TryGetValue(selected, out PlanetPicture selectedPicture))
         {
             EnsureCapture();
-            picture2 = new PlanetPicture(selected, quad, PlanetShader);
-            planets.Add(selected, picture2);
+            selectedPicture = new PlanetPicture(selected, quad, PlanetShader);
+            planets.Add(selected, selectedPicture);
         }
-        picture2.Render(capture, commands, details, terrainCapture, mapCamera, selectedPixels);
+        selectedPicture.Render(capture, commands, details, terrainCapture, mapCamera, selectedPixels);
         nextCapture = now + 0.06f;
     }
 
@@ -560,16 +560,16 @@ internal sealed class StarmapVisuals
             // Texture edge is 1.5 times the on-screen diameter, rounded up to a power of two and
             // clamped to 256 through the resolution setting. For example, 300 pixels gives 450,
             // then 512.
-            int size2 = Mathf.Clamp(Mathf.NextPowerOfTwo(Mathf.CeilToInt(pixels * 1.5f)), 256, maximum);
+            int textureSize = Mathf.Clamp(Mathf.NextPowerOfTwo(Mathf.CeilToInt(pixels * 1.5f)), 256, maximum);
             // Keeps the current texture while the planet covers 32% to 75% of its width, so
             // zooming doesn't reallocate every frame. For 512 this holds from about 164 to 384
             // pixels.
             if (target != null && target.width <= maximum && pixels >= target.width * 0.32f && pixels <= target.width * 0.75f)
-                size2 = target.width;
-            if (target == null || target.width != size2)
+                textureSize = target.width;
+            if (target == null || target.width != textureSize)
             {
                 ReleaseTexture();
-                target = new RenderTexture(size2, size2, 24, RenderTextureFormat.ARGB32)
+                target = new RenderTexture(textureSize, textureSize, 24, RenderTextureFormat.ARGB32)
                 { antiAliasing = 1, useMipMap = false };
                 target.filterMode = FilterMode.Bilinear;
                 target.wrapMode = TextureWrapMode.Clamp;
