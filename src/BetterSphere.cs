@@ -16,8 +16,8 @@ namespace SphereOpt
 {
     [BepInPlugin("QuavaVex.BetterSphere", "Better Sphere", "1.0.3")]
     [BepInIncompatibility("SphereOpt")]
-    [BepInDependency("com.iris.spheremult", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("starfi5h.plugin.LossyCompression", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SpherePower.IncompatiblePlugin, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SphereOpt.LossyCompressionGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(LauncherAnimations.FastNFuriousGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class SphereOpt : BaseUnityPlugin
     {

@@ -97,7 +97,7 @@ namespace SphereOpt
             Toggle(page, map, font, "Planet atmosphere", () => SphereOpt.MapPlanetAtmosphere.Value, v => SphereOpt.MapPlanetAtmosphere.Value = v, -148);
             Text ownerText = Label(map, "", font, 14, 0, -187, 480, 32); ownerText.alignment = TextAnchor.MiddleLeft;
             // The plugin list is checked on every refresh, not once at build time.
-            page.Refresh += () => ownerText.text = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("fr.dsp.celestialmaprevamp") ? "CelestialMapRevamp is currently drawing the Starmap." : "Better Sphere is handling Starmap rendering.";
+            page.Refresh += () => ownerText.text = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(StarmapVisuals.OtherRenderer) ? "CelestialMapRevamp is currently drawing the Starmap." : "Better Sphere is handling Starmap rendering.";
             Group(content, page, font, "Sphere power", .5f, out RectTransform power, -380);
             // Multiplier rows are built only when SpherePower is active. Otherwise a single
             // explanatory line is shown.

@@ -503,10 +503,10 @@ internal sealed class StarmapVisuals
             camera.transform.SetPositionAndRotation(center + axis * separation, Quaternion.LookRotation(-axis, up));
             // Widens that half-angle by Padding and converts radians to degrees. 0.577 * 1.22 =
             // 0.704, atan is about 35.2 degrees, so the field of view is about 70.3 degrees.
-            camera.fieldOfView = 2f * Mathf.Atan(opaque * Padding) * 57.29578f;
-            // 0.5 / Padding. The quad spans one unit and is scaled by diameter times Padding, so
-            // the opaque planet fills this fraction of the quad's half-width.
-            display.SetFloat("_OpaqueRadius", 0.40983605f);
+            camera.fieldOfView = 2f * Mathf.Atan(opaque * Padding) * Mathf.Rad2Deg;
+            // The quad spans one unit and is scaled by diameter times Padding, so the opaque
+            // planet fills this fraction of the quad's half-width.
+            display.SetFloat("_OpaqueRadius", 0.5f / Padding);
             StarSimulator starSimulator = GameMain.universeSimulator.FindStarSimulator(planet.star);
             Color starLight = starSimulator == null ? Color.white : starSimulator.sunAtmosColor;
             bool atmosphere = SphereOpt.MapPlanetAtmosphere.Value;

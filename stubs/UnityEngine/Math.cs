@@ -241,7 +241,7 @@ public struct Color32
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI, Deg2Rad = PI / 180, Rad2Deg = 180 / PI;
+    public const float PI = (float)Math.PI, Deg2Rad = PI / 180, Rad2Deg = 1 / Deg2Rad;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0, 1);
