@@ -78,7 +78,7 @@ internal static class LauncherAnimations
             // are skipped.
             if (launcher.id != i || launcher.direction == 0 && !launcher.fired) continue;
             var id = launcher.entityId;
-            var prefab = factory.entityPool[id].protoId is var protoId && LDB.items.Select(protoId) is { } item ? item.prefabDesc : null;
+            var prefab = LDB.items.Select(factory.entityPool[id].protoId)?.prefabDesc;
             if (prefab == null || !Accelerated(launcher.boost, launcher.chargeSpend,
                 launcher.coldSpend, prefab.ejectorChargeFrame, prefab.ejectorColdFrame, ejectorMultiplier))
                 continue;
@@ -93,7 +93,7 @@ internal static class LauncherAnimations
             ref var launcher = ref system.siloPool[i];
             if (launcher.id != i) continue;
             var id = launcher.entityId;
-            var prefab = factory.entityPool[id].protoId is var protoId && LDB.items.Select(protoId) is { } item ? item.prefabDesc : null;
+            var prefab = LDB.items.Select(factory.entityPool[id].protoId)?.prefabDesc;
             // Silos with power above 1.01 count as boosted. The drawn power is then clamped to 1.
             if (prefab == null || !Accelerated(launcher.boost || animations[id].power > 1.01f,
                 launcher.chargeSpend, launcher.coldSpend, prefab.siloChargeFrame,

@@ -24,7 +24,7 @@ internal static class NodeTickUpload
             code[i - 2].opcode == OpCodes.Ldarg_0 && code[i - 3].LoadsField(buffer) &&
             code[i - 4].opcode == OpCodes.Ldarg_0).ToArray();
         if (matches.Length != 1)
-            throw new System.InvalidOperationException("The simulation node upload changed.");
+            throw new InvalidOperationException("The simulation node upload changed.");
         int index = matches[0];
         var call = code[index];
         // The added ldarg.0 passes the sphere as the third argument. Labels and blocks move so
