@@ -65,13 +65,13 @@ public class SettingsTests
             Assert.Contains("HideSolarSails = " + !hide, config);
 
             Text owner = page.GetComponentsInChildren<Text>(true).First(t => t.text.Contains("Starmap rendering."));
-            Chainloader.PluginInfos["fr.dsp.celestialmaprevamp"] = new PluginInfo();
+            Chainloader.PluginInfos[StarmapVisuals.OtherRenderer] = new PluginInfo();
             window.tabButtons[6].button.onClick.Invoke();
             Assert.Equal("CelestialMapRevamp is currently drawing the Starmap.", owner.text);
         }
         finally
         {
-            Chainloader.PluginInfos.Remove("fr.dsp.celestialmaprevamp");
+            Chainloader.PluginInfos.Remove(StarmapVisuals.OtherRenderer);
             SphereOpt.HideSwarm.Value = hide;
             SpherePower.NodeMultiplier.Value = node;
             GameMain.data = saved;
